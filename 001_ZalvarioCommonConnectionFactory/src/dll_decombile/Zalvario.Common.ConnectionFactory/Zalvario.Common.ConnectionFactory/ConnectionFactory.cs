@@ -1,0 +1,81 @@
+using System;
+using System.Data.SqlClient;
+using Microsoft.Dexterity;
+using Microsoft.Win32;
+
+namespace Zalvario.Common
+{
+	public static class ConnectionFactory
+	{
+		private static GPConnection _gpConnObj;
+
+		private static void Initialize()
+		{
+			int num = GPConnection.Startup();
+			_gpConnObj = new GPConnection();
+			_gpConnObj.Init("Zalvario", "<GP_CONNECTION_KEY>");
+			_gpConnObj.LoginCompatibilityMode = false;
+		}
+
+		public static SqlConnection GetConnection(string connectionString)
+		{
+			SqlConnection sqlConnection = new SqlConnection();
+			SqlConnectionStringBuilder sqlConnectionStringBuilder = new SqlConnectionStringBuilder(connectionString);
+			if (sqlConnectionStringBuilder.IntegratedSecurity)
+			{
+				bool odbcFound;
+				sqlConnectionStringBuilder.DataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out odbcFound);
+				sqlConnection.ConnectionString = sqlConnectionStringBuilder.ToString();
+				return sqlConnection;
+			}
+			string dataSource;
+			bool odbcFound2;
+			dataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out odbcFound2);
+			try
+			{
+				if (_gpConnObj == null)
+				{
+					Initialize();
+				}
+				sqlConnection.ConnectionString = connectionString;
+				_gpConnObj.LoginCompatibilityMode = true;
+				_gpConnObj.Connect(sqlConnection, sqlConnectionStringBuilder.DataSource, sqlConnectionStringBuilder.UserID, sqlConnectionStringBuilder.Password);
+				if ((_gpConnObj.ReturnCode & 1) != 1)
+				{
+					throw new Exception("Connection to Dynamics GP failed");
+				}
+				sqlConnection.Close();
+				return sqlConnection;
+			}
+			catch (Exception)
+			{
+				sqlConnectionStringBuilder.DataSource = dataSource;
+				sqlConnection.ConnectionString = sqlConnectionStringBuilder.ToString();
+				return sqlConnection;
+			}
+		}
+
+		internal static string ConvertDsnToServerName(string dataSource, out bool odbcFound)
+		{
+			odbcFound = false;
+			try
+			{
+				using (RegistryKey registryKey = Registry.LocalMachine)
+				{
+					using (RegistryKey registryKey2 = registryKey.OpenSubKey("SOFTWARE\\ODBC\\odbc.ini\\" + dataSource))
+					{
+						if (registryKey2 != null)
+						{
+							odbcFound = true;
+							return registryKey2.GetValue("Server").ToString();
+						}
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			return dataSource;
+		}
+	}
+}
