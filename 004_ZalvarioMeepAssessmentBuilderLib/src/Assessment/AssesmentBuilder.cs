@@ -379,7 +379,7 @@ namespace Zalvario.Meep.Assessment
 
             var vendorList = AssesmentVendorInfo.GetVendors(_sqlConx, dbName, _dateFrom, _dateTo, includeTransactionPayments, includeManualPayments, includeCashPayments).ToList();
 
-            var xlRange = xlSheet.Cells[3, 1].LoadFromCollection(vendorList, headerRow: true);
+            var xlRange = xlSheet.Cells[3, 1].LoadFromCollection(vendorList, PrintHeaders: true);
             xlSheet.Row(3).Style.Font.Bold = true;
 
             var firstDataRow = 4;
@@ -408,7 +408,7 @@ namespace Zalvario.Meep.Assessment
             var vendorList = OnboardingVendorInfo.GetVendors(_sqlConx, dbName, _dateFrom, _dateTo, includeTransactionPayments, includeManualPayments, includeCashPayments).ToList();
 
 
-            var xlRange = xlSheet.Cells[3, 1].LoadFromCollection(vendorList, headerRow: true);
+            var xlRange = xlSheet.Cells[3, 1].LoadFromCollection(vendorList, PrintHeaders: true);
             xlSheet.Row(3).Style.Font.Bold = true;
 
             var firstDataRow = 4;

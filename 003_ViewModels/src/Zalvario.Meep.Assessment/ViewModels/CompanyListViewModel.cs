@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Input;
 using Zalvario.Common.WPF.ViewModelBase.Classes;
-using Zalvario.Meep.Assessment.Builder;
 
 namespace Zalvario.Meep.Assessment.ViewModels
 {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Zalvario.Meep.Assessment
+{
+    public partial class App : Application
+    {
+    }
+}
