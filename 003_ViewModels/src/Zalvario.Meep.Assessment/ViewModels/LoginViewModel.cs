@@ -72,6 +72,7 @@ namespace Zalvario.Meep.Assessment.ViewModels
                 var sqlConnection = ConnectionFactory.GetConnection(BuildConnectionString());
 
                 _mainWindow.CurrentViewModel = new CompanyListViewModel(this, _mainWindow, sqlConnection);
+                SaveUserPreferences();
 
             }
             catch (Exception exception)
