@@ -22,7 +22,7 @@ namespace Zalvario.Common.WPF.ViewModelBase.Classes
 
         public bool CanExecute(object parameter)
         {
-            return _canExecute == null || _canExecute(parameter);
+            return _canExecute(parameter);
         }
 
         public void Execute(object parameter)

@@ -56,7 +56,6 @@ namespace Zalvario.Stubs.SqlServer
                     else if (type == 0x10 && !Login(message)) break;
                     else if (type == 0x01) Execute(Encoding.Unicode.GetString(message, SkipAllHeaders(message), message.Length - SkipAllHeaders(message)), new Dictionary<string, object>(), false);
                     else if (type == 0x03) Rpc(message);
-                    else if (type == 0x06) Attention();
                 }
             }
             catch (IOException)
@@ -186,13 +185,6 @@ namespace Zalvario.Stubs.SqlServer
             return true;
         }
 
-        private void Attention()
-        {
-            var w = new TokenWriter();
-            w.Done(0xFD, 0x0020, 0, 0);
-            Send(w.ToArray());
-        }
-
         private static int SkipAllHeaders(byte[] message)
         {
             return BitConverter.ToInt32(message, 0);
@@ -227,7 +219,7 @@ namespace Zalvario.Stubs.SqlServer
                 {
                     r.ReadByte();
                     var length = r.ReadByte();
-                    return length == 0 ? DBNull.Value : length == 8 ? r.ReadInt64() : length == 4 ? r.ReadInt32() : length == 2 ? r.ReadInt16() : (object)r.ReadByte();
+                    return length == 0 ? DBNull.Value : (object)r.ReadInt32();
                 }
                 case 0x6F: // DATETIMN
                 {
@@ -299,7 +291,7 @@ namespace Zalvario.Stubs.SqlServer
                     else w.Done(0xFD, (ushort)(reader.FieldCount > 0 ? 0x0010 : 0), 0xC1, rows.Count);
                 }
             }
-            catch (Exception e) when (e is NpgsqlException || e is InvalidOperationException || e is NotSupportedException)
+            catch (Exception e)
             {
                 w.Error(50000, 16, e is PostgresException p ? p.MessageText : e.Message);
                 w.Done(rpc ? (byte)0xFE : (byte)0xFD, 0x0002, 0, 0);
@@ -417,8 +409,6 @@ namespace Zalvario.Stubs.SqlServer
                 else if (c.Type == typeof(int) || c.Type == typeof(long)) _w.Write(new byte[] { 0x26, 4 });
                 else if (c.Type == typeof(decimal)) _w.Write(new byte[] { 0x6A, 17, 38, c.Scale });
                 else if (c.Type == typeof(DateTime)) _w.Write(new byte[] { 0x6F, 8 });
-                else if (c.Type == typeof(bool)) _w.Write(new byte[] { 0x68, 1 });
-                else if (c.Type == typeof(double) || c.Type == typeof(float)) _w.Write(new byte[] { 0x6D, 8 });
                 else
                 {
                     _w.Write((byte)0xE7);
@@ -440,8 +430,6 @@ namespace Zalvario.Stubs.SqlServer
                 else if (c.Type == typeof(int) || c.Type == typeof(long)) WriteN(v, () => _w.Write(Convert.ToInt32(v)), 4);
                 else if (c.Type == typeof(decimal)) WriteN(v, () => WriteDecimal((decimal)v, c.Scale), 17);
                 else if (c.Type == typeof(DateTime)) WriteN(v, () => WriteDateTime((DateTime)v), 8);
-                else if (c.Type == typeof(bool)) WriteN(v, () => _w.Write((bool)v), 1);
-                else if (c.Type == typeof(double) || c.Type == typeof(float)) WriteN(v, () => _w.Write(Convert.ToDouble(v)), 8);
                 else if (v is DBNull) _w.Write((ushort)0xFFFF);
                 else
                 {
