@@ -38,7 +38,6 @@ namespace Zalvario.Stubs.SqlServer
         private readonly TcpClient _client;
         private readonly NetworkStream _stream;
         private NpgsqlConnection _pg;
-        private string _login;
 
         public TdsSession(TcpClient client)
         {
@@ -150,7 +149,7 @@ namespace Zalvario.Stubs.SqlServer
 
         private bool Login(byte[] login)
         {
-            _login = LoginString(login, 40);
+            var user = LoginString(login, 40);
             var database = LoginString(login, 68);
             if (database == "") database = "DYNAMICS";
             var builder = new NpgsqlConnectionStringBuilder
@@ -158,7 +157,7 @@ namespace Zalvario.Stubs.SqlServer
                 Host = Environment.GetEnvironmentVariable("PG_HOST") ?? "127.0.0.1",
                 Port = int.Parse(Environment.GetEnvironmentVariable("PG_PORT") ?? "5432"),
                 Database = Environment.GetEnvironmentVariable("PG_DATABASE") ?? "gp",
-                Username = _login,
+                Username = user,
                 Password = LoginString(login, 44, true),
                 SearchPath = database.ToLowerInvariant() + ",public"
             };
@@ -170,13 +169,13 @@ namespace Zalvario.Stubs.SqlServer
             }
             catch (Exception)
             {
-                w.Error(18456, 14, "Login failed for user '" + _login + "'.");
+                w.Error(18456, 14, "Login failed for user '" + user + "'.");
                 w.Done(0xFD, 0x0002, 0, 0);
                 Send(w.ToArray());
                 return false;
             }
             w.EnvChange(1, database, "master");
-            w.EnvChangeBytes(7, new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 });
+            w.EnvChangeBytes(7, TokenWriter.Collation);
             w.EnvChange(2, "us_english", "");
             w.LoginAck();
             w.EnvChange(4, PacketSize.ToString(), PacketSize.ToString());
@@ -325,7 +324,7 @@ namespace Zalvario.Stubs.SqlServer
     // Writes TDS response tokens (little-endian)
     public class TokenWriter
     {
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private readonly MemoryStream _ms = new MemoryStream();
         private readonly BinaryWriter _w;
 
