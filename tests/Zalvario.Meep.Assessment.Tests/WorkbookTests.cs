@@ -73,6 +73,8 @@ namespace Zalvario.Meep.Assessment.Tests
                 var byId = book.Worksheets["Consolidated(Id, Name, Address)"];
                 Assert.Equal(1100m, Convert.ToDecimal(byId.Cells[RowOf(byId, "SHARED0001"), 14].Value));
                 Assert.Equal(3725m, Convert.ToDecimal(byId.Cells[RowOf(byId, "Totals"), 14].Value));
+                Assert.Equal(new[] { "Check Count", "Payment Amount YTD" }, new[] { byId.Cells["W3"].Text, byId.Cells["X3"].Text });
+                Assert.DoesNotContain(byId.Cells[3, 1, 3, byId.Dimension.End.Column], c => c.Text.StartsWith("Last Payment"));
 
                 var byName = book.Worksheets["Consolidated(Name, Address)"];
                 Assert.Equal(3725m, Convert.ToDecimal(byName.Cells[RowOf(byName, "Total"), 3].Value));

@@ -16,7 +16,7 @@ namespace Zalvario.Meep.Assessment
 
         private const string AllSumConsColumns = "NOPQRSTUVW";
         private const string AllConsColumns = "ABCDEFGHIJKLMNOPQRSTUVW";
-        private const string ExcludeConsColumns = "YXZ";
+        private const string ExcludeConsColumns = "ZYX";
 
         public Consolidator(ExcelWorksheet consSheet)
         {
