@@ -36,11 +36,11 @@ namespace Zalvario.Meep.Assessment.Tests
         }
 
         [Fact]
-        public void ThreeLabelsGiveTheirOwnButtons()
+        public void ThreeLabelsAnswerInTheOrderTheyWereGiven()
         {
-            Assert.Equal(AskDialogResult.Button3, Press(new DialogViewModel("t", "m", "Left", "Middle", "Right"), 3));
+            Assert.Equal(AskDialogResult.Button1, Press(new DialogViewModel("t", "m", "Left", "Middle", "Right"), 3));
             Assert.Equal(AskDialogResult.Button2, Press(new DialogViewModel("t", "m", "Left", "Middle", "Right"), 2));
-            Assert.Equal(AskDialogResult.Button1, Press(new DialogViewModel("t", "m", "Left", "Middle", "Right"), 1));
+            Assert.Equal(AskDialogResult.Button3, Press(new DialogViewModel("t", "m", "Left", "Middle", "Right"), 1));
             Assert.Equal("Left", new DialogViewModel("t", "m", "Left", "Middle", "Right").LabelButton3);
         }
     }

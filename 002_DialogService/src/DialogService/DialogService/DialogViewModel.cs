@@ -87,9 +87,9 @@ namespace Zalvario.Common.WPF.DialogService
                 LabelButton3 = labelLeft;
                 LabelButton2 = labelMiddle;
                 LabelButton1 = labelRight;
-                _responses[1] = AskDialogResult.Button1;
+                _responses[1] = AskDialogResult.Button3;
                 _responses[2] = AskDialogResult.Button2;
-                _responses[3] = AskDialogResult.Button3;
+                _responses[3] = AskDialogResult.Button1;
             }
             else if (!string.IsNullOrWhiteSpace(labelMiddle))
             {
