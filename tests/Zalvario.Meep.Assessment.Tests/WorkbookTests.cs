@@ -47,6 +47,8 @@ namespace Zalvario.Meep.Assessment.Tests
             var mainWindow = StandIn.LogIn(dialogs);
             var closed = false;
             mainWindow.RequestClose += (o, e) => closed = true;
+            // a second workbook in the same process holds no rows of the first
+            ((CompanyListViewModel)mainWindow.CurrentViewModel).GenerateAssesmentButton.Execute(null);
             ((CompanyListViewModel)mainWindow.CurrentViewModel).GenerateAssesmentButton.Execute(null);
             Assert.Empty(dialogs.Reported);
             Assert.True(closed);
@@ -106,6 +108,9 @@ namespace Zalvario.Meep.Assessment.Tests
                 Assert.NotEqual("FFFF0000", two.Cells[partial, 1].Style.Fill.BackgroundColor.Rgb);
                 Assert.Equal("FFFF0000", two.Cells[RowOf(two, "MISSING0001"), 1].Style.Fill.BackgroundColor.Rgb);
                 Assert.Equal("ap@shared.example", two.Cells[RowOf(two, "SHARED0001"), 12].Text);
+                // onboarding leaves out transaction-entry payments and credit-card vendors
+                Assert.Equal(1944m, Convert.ToDecimal(two.Cells[RowOf(two, "ACETRAVE0001"), 15].Value));
+                Assert.DoesNotContain(two.Cells[4, 1, two.Dimension.End.Row, 1], c => c.Text == "AMEXCARD0001");
             }
         }
 
@@ -123,6 +128,20 @@ namespace Zalvario.Meep.Assessment.Tests
                 var noCash = AssesmentVendorInfo.GetVendors(connection, "TWO", from, to, true, true, false).Single(v => v.VendorID == "ACETRAVE0001");
                 Assert.Equal(2075m, noCash.Annual_Spend);
                 Assert.Equal(0m, noCash.Cash_Amount);
+                Assert.Equal(2244m, OnboardingVendorInfo.GetVendors(connection, "TWO", from, to, true).Single(v => v.Vendor_ID == "ACETRAVE0001").Payments_Amount);
+            }
+        }
+
+        [Fact]
+        public void ConsolidatedFormulasReachASheetWhoseNameNeedsQuotes()
+        {
+            using (var package = new ExcelPackage())
+            {
+                package.Workbook.Worksheets.Add("FAB-01").Cells["N4"].Value = 125m;
+                var byId = package.Workbook.Worksheets.Add("Consolidated(Id, Name, Address)");
+                new Consolidator(byId).AddVendors("FAB-01", 4, new[] { new AssesmentVendorInfo { VendorID = "V1" } });
+                CalculateAsExcel(package.Workbook);
+                Assert.Equal(125m, Convert.ToDecimal(byId.Cells["N4"].Value));
             }
         }
 

@@ -82,6 +82,7 @@ namespace Zalvario.Meep.Assessment
                 this.Consolidator = new Consolidator(this.ExcelPackage.Workbook.Worksheets.Add("Consolidated(Id, Name, Address)"));
 
                 this.GranularInfoVendor = new VendorGranularInfo(); 
+                UniqueVendorInfo.Vendors.Clear();
                 errorMessage = "";
                 return true;
             }
@@ -218,6 +219,7 @@ namespace Zalvario.Meep.Assessment
 
 
             byXlSheet.Cells[row, 1].Value = dbName;
+            dbName = "'" + dbName.Replace("'", "''") + "'";
             byXlSheet.Cells[row, 2].Formula = "=" + dbName + "!B1";
 
             byXlSheet.Cells[row, 3].Formula = string.Format("={0}!{1}{2}", dbName, ColYearlySpend, totalRow);

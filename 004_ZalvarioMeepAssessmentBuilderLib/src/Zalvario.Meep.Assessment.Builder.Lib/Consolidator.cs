@@ -71,6 +71,7 @@ namespace Zalvario.Meep.Assessment
                 ConsSheet.Row(LastDataRow).Style.Font.Bold = true;
             }
 
+            sheetName = "'" + sheetName.Replace("'", "''") + "'";
             foreach (var vendorData in vendorList)
             {
                 AddVendor(vendorData, sheetName, lineNo++);

@@ -104,8 +104,8 @@ namespace Zalvario.Meep.Assessment
                     @"left join VendorAddressEmail vae on vae.VendorId = sp.VendorId and vae.AddressId = sp.AddressId" + Environment.NewLine +
                     @"order by sp.VENDORID, sp.AddressId" + Environment.NewLine;
                 command.Parameters.AddWithValue("@DbName", dbName);
-                command.Parameters.AddWithValue("@IncludeTrxChecks", 1);
-                command.Parameters.AddWithValue("@IncludeCCVendors", 1);
+                command.Parameters.AddWithValue("@IncludeTrxChecks", includeTransactionPayments ? 1 : 0);
+                command.Parameters.AddWithValue("@IncludeCCVendors", 0);
                 command.Parameters.AddWithValue("@DateFrom", dateFrom);
                 command.Parameters.AddWithValue("@DateTo", dateTo);
 

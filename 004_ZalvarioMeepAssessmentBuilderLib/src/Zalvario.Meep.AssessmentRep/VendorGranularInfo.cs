@@ -61,7 +61,7 @@ namespace Zalvario.Meep.Assessment
         private static string ColumnAmountPaid => "G";
         private static string ColumnAverage => "I";
 
-        private static List<VendorGranularInfo> GranularInfo = new List<VendorGranularInfo>();
+        private List<VendorGranularInfo> GranularInfo = new List<VendorGranularInfo>();
 
         public bool AddVendorGranularInfo(SqlConnection sqlConnection, string dbName, DateTime dateFrom, DateTime dateTo)
         {
