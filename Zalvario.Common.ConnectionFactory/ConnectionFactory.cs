@@ -23,14 +23,11 @@ namespace Zalvario.Common
 			SqlConnectionStringBuilder sqlConnectionStringBuilder = new SqlConnectionStringBuilder(connectionString);
 			if (sqlConnectionStringBuilder.IntegratedSecurity)
 			{
-				bool odbcFound;
-				sqlConnectionStringBuilder.DataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out odbcFound);
+				sqlConnectionStringBuilder.DataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out _);
 				sqlConnection.ConnectionString = sqlConnectionStringBuilder.ToString();
 				return sqlConnection;
 			}
-			string dataSource;
-			bool odbcFound2;
-			dataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out odbcFound2);
+			string dataSource = ConvertDsnToServerName(sqlConnectionStringBuilder.DataSource, out _);
 			try
 			{
 				if (_gpConnObj == null)
@@ -60,14 +57,14 @@ namespace Zalvario.Common
 			odbcFound = false;
 			try
 			{
-				using (RegistryKey registryKey = Registry.LocalMachine)
+				using (RegistryKey localMachine = Registry.LocalMachine)
 				{
-					using (RegistryKey registryKey2 = registryKey.OpenSubKey("SOFTWARE\\ODBC\\odbc.ini\\" + dataSource))
+					using (RegistryKey dsnKey = localMachine.OpenSubKey("SOFTWARE\\ODBC\\odbc.ini\\" + dataSource))
 					{
-						if (registryKey2 != null)
+						if (dsnKey != null)
 						{
 							odbcFound = true;
-							return registryKey2.GetValue("Server").ToString();
+							return dsnKey.GetValue("Server").ToString();
 						}
 					}
 				}
