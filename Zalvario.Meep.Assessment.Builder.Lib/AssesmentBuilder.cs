@@ -15,7 +15,7 @@ namespace Zalvario.Meep.Assessment
         bool _includeTransactionPayments = false;
         bool _includeCashPayments = false;
         bool _includeManualPayments = false;
-        bool _VendorGranularInfoSheet = false; 
+        bool _includeGranularSheet = false;
 
         SqlConnection _sqlConx;
 
@@ -59,9 +59,9 @@ namespace Zalvario.Meep.Assessment
 
         public Consolidator Consolidator { get; set; }
 
-        public VendorGranularInfo GranularInfoVendor { get; set; }
+        public VendorGranularInfo VendorGranularInfo { get; set; }
 
-        public bool InitializeAssesmentSheet(SqlConnection conx, DateTime dateFrom, DateTime dateTo, string fileName, bool includeTransactionPayments, bool includeManualPayments, bool VendorGranularInfoSheet, bool includeCashPayments, out string errorMessage)
+        public bool InitializeAssesmentSheet(SqlConnection conx, DateTime dateFrom, DateTime dateTo, string fileName, bool includeTransactionPayments, bool includeManualPayments, bool includeGranularSheet, bool includeCashPayments, out string errorMessage)
         {
 
             _dateFrom = dateFrom;
@@ -69,7 +69,7 @@ namespace Zalvario.Meep.Assessment
             _includeTransactionPayments = includeTransactionPayments;
             _includeCashPayments = includeCashPayments;
             _includeManualPayments = includeManualPayments;
-            _VendorGranularInfoSheet = VendorGranularInfoSheet;  
+            _includeGranularSheet = includeGranularSheet;
 
             try
             {
@@ -81,7 +81,7 @@ namespace Zalvario.Meep.Assessment
 
                 this.Consolidator = new Consolidator(this.ExcelPackage.Workbook.Worksheets.Add("Consolidated(Id, Name, Address)"));
 
-                this.GranularInfoVendor = new VendorGranularInfo(); 
+                this.VendorGranularInfo = new VendorGranularInfo(); 
                 UniqueVendorInfo.Vendors.Clear();
                 errorMessage = "";
                 return true;
@@ -136,9 +136,9 @@ namespace Zalvario.Meep.Assessment
                 xlSheet.Cells[xlSheet.Dimension.Address].AutoFitColumns();
                 errorMessage = "";
 
-                 if (_VendorGranularInfoSheet)
+                 if (_includeGranularSheet)
                 {
-                   GranularInfoVendor.AddVendorGranularInfo(_sqlConx, dbName, _dateFrom, _dateTo ); 
+                   VendorGranularInfo.AddVendorGranularInfo(_sqlConx, dbName, _dateFrom, _dateTo ); 
                 }
 
                 return true;
@@ -214,28 +214,28 @@ namespace Zalvario.Meep.Assessment
 
         private void AddSummaryLine(string dbName, int totalRow)
         {
-            var byXlSheet = this.ExcelPackage.Workbook.Worksheets["Summary"];
+            var xlSheet = this.ExcelPackage.Workbook.Worksheets["Summary"];
             var row = this.ExcelPackage.Workbook.Worksheets.Count + 1;
 
 
-            byXlSheet.Cells[row, 1].Value = dbName;
+            xlSheet.Cells[row, 1].Value = dbName;
             dbName = "'" + dbName.Replace("'", "''") + "'";
-            byXlSheet.Cells[row, 2].Formula = "=" + dbName + "!B1";
+            xlSheet.Cells[row, 2].Formula = "=" + dbName + "!B1";
 
-            byXlSheet.Cells[row, 3].Formula = string.Format("={0}!{1}{2}", dbName, ColYearlySpend, totalRow);
-            byXlSheet.Cells[row, 4].Formula = string.Format("={0}!{1}{2}", dbName, ColYearlyCount, totalRow);
+            xlSheet.Cells[row, 3].Formula = string.Format("={0}!{1}{2}", dbName, ColYearlySpend, totalRow);
+            xlSheet.Cells[row, 4].Formula = string.Format("={0}!{1}{2}", dbName, ColYearlyCount, totalRow);
 
-            byXlSheet.Cells[row, 5].Formula = string.Format("={0}!{1}{2}", dbName, ColEftSpend, totalRow);
-            byXlSheet.Cells[row, 6].Formula = string.Format("={0}!{1}{2}", dbName, ColEftCount, totalRow);
+            xlSheet.Cells[row, 5].Formula = string.Format("={0}!{1}{2}", dbName, ColEftSpend, totalRow);
+            xlSheet.Cells[row, 6].Formula = string.Format("={0}!{1}{2}", dbName, ColEftCount, totalRow);
 
-            byXlSheet.Cells[row, 7].Formula = string.Format("={0}!{1}{2}", dbName, ColCcSpend, totalRow);
-            byXlSheet.Cells[row, 8].Formula = string.Format("={0}!{1}{2}", dbName, ColCcCount, totalRow);
+            xlSheet.Cells[row, 7].Formula = string.Format("={0}!{1}{2}", dbName, ColCcSpend, totalRow);
+            xlSheet.Cells[row, 8].Formula = string.Format("={0}!{1}{2}", dbName, ColCcCount, totalRow);
 
-            byXlSheet.Cells[row, 9].Formula = string.Format("={0}!{1}{2}", dbName, ColCashSpend, totalRow);
-            byXlSheet.Cells[row, 10].Formula = string.Format("={0}!{1}{2}", dbName, ColCashCount, totalRow);
+            xlSheet.Cells[row, 9].Formula = string.Format("={0}!{1}{2}", dbName, ColCashSpend, totalRow);
+            xlSheet.Cells[row, 10].Formula = string.Format("={0}!{1}{2}", dbName, ColCashCount, totalRow);
 
-            byXlSheet.Cells[row, 11].Formula = string.Format("={0}!{1}{2}", dbName, ColCheckSpend, totalRow);
-            byXlSheet.Cells[row, 12].Formula = string.Format("={0}!{1}{2}", dbName, ColCheckCount, totalRow);
+            xlSheet.Cells[row, 11].Formula = string.Format("={0}!{1}{2}", dbName, ColCheckSpend, totalRow);
+            xlSheet.Cells[row, 12].Formula = string.Format("={0}!{1}{2}", dbName, ColCheckCount, totalRow);
         }
 
         private void AddSummaryTotalLine()
@@ -346,7 +346,7 @@ namespace Zalvario.Meep.Assessment
         {
             try
             {
-                return GranularInfoVendor.AddSheetToWorkbook(this.ExcelPackage, _sqlConx);
+                return VendorGranularInfo.AddSheetToWorkbook(this.ExcelPackage, _sqlConx);
             }
             catch (Exception e)
             {

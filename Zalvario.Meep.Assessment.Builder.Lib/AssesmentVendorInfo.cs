@@ -92,7 +92,7 @@ namespace Zalvario.Meep.Assessment
                 @"SELECT VendorName = vnd.VENDNAME" + Environment.NewLine +
                 @"   , VendorID = vnd.VENDORID" + Environment.NewLine +
                 @"   , VendorCheckName = vnd.VNDCHKNM" + Environment.NewLine +
-                @"   , AddreddId = coalesce(rmt.ADRSCODE, prm.ADRSCODE, '')" + Environment.NewLine +
+                @"   , AddressId = coalesce(rmt.ADRSCODE, prm.ADRSCODE, '')" + Environment.NewLine +
                 @"   , TaxId = vnd.TXIDNMBR" + Environment.NewLine +
                 @"	, Email1 = ISNULL(inet.INET1, ''), Email2 = ''" + Environment.NewLine +
                 @"	, ContactName = coalesce(rmt.VNDCNTCT, prm.VNDCNTCT, '')" + Environment.NewLine +
@@ -193,7 +193,7 @@ namespace Zalvario.Meep.Assessment
                             Ccard_Amount = (decimal)reader["CcardAmount"],
                             Ccard_Count = (int)reader["CcardCount"],
                             VendorID = ((string)reader["VendorID"]).Trim(),
-                            Vendor_Remit_Address_ID = ((string)reader["AddreddId"]).Trim(),
+                            Vendor_Remit_Address_ID = ((string)reader["AddressId"]).Trim(),
                             Email = ((string)reader["Email1"]).Trim(),
                             Contact_Name = ((string)reader["ContactName"]).Trim(),
                             Cash_Amount = (decimal)reader["CashAmount"],

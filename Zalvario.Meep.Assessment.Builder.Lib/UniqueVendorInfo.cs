@@ -28,10 +28,10 @@ namespace Zalvario.Meep.Assessment
 
         private AssesmentVendorInfo VendorInfo { get; set; }
 
-        public static bool AddUniqueVendorSheet(ExcelPackage ExcelPackage)
+        public static bool AddUniqueVendorSheet(ExcelPackage excelPackage)
         {
-            ExcelWorksheet xlSheet = ExcelPackage.Workbook.Worksheets.Add("Consolidated(Name, Address)");
-            ExcelPackage.Workbook.Worksheets.MoveAfter(xlSheet.Index, DataHeaderRow);
+            ExcelWorksheet xlSheet = excelPackage.Workbook.Worksheets.Add("Consolidated(Name, Address)");
+            excelPackage.Workbook.Worksheets.MoveAfter(xlSheet.Index, DataHeaderRow);
 
             xlSheet.Cells["A1"].Value = "Unique Vendor Information";
             xlSheet.Cells["B1"].Value = "Group by Name and Address";
@@ -40,7 +40,7 @@ namespace Zalvario.Meep.Assessment
             xlSheet.Cells["C1"].Style.Font.Bold = true;
             xlSheet.Cells["C1"].Style.Font.Size = 24;
 
-            var Grouped =
+            var grouped =
                 from entry in Vendors
                 group entry by new { entry.Vendor_Address, entry.Vendor_Check_Name } into cl
                 select new UniqueVendorInfo
@@ -60,9 +60,9 @@ namespace Zalvario.Meep.Assessment
                 };
 
             //Create and format the file
-            xlSheet.Cells[DataHeaderRow, 1].LoadFromCollection<UniqueVendorInfo>(Grouped, true);
+            xlSheet.Cells[DataHeaderRow, 1].LoadFromCollection<UniqueVendorInfo>(grouped, true);
 
-            AddTotalLines(xlSheet, Grouped.Count());
+            AddTotalLines(xlSheet, grouped.Count());
             FormatFile(xlSheet);
 
             return true;

@@ -61,39 +61,39 @@ namespace Zalvario.Meep.Assessment
         private static string ColumnAmountPaid => "G";
         private static string ColumnAverage => "I";
 
-        private List<VendorGranularInfo> GranularInfo = new List<VendorGranularInfo>();
+        private List<VendorGranularInfo> _granularInfo = new List<VendorGranularInfo>();
 
         public bool AddVendorGranularInfo(SqlConnection sqlConnection, string dbName, DateTime dateFrom, DateTime dateTo)
         {
-            GranularInfo.AddRange(GetVendorGranularData(sqlConnection, dbName, dateFrom, dateTo));
+            _granularInfo.AddRange(GetVendorGranularData(sqlConnection, dbName, dateFrom, dateTo));
             return true;
         }
 
-        public bool AddSheetToWorkbook(ExcelPackage ExcelPackage, SqlConnection _sqlConx)
+        public bool AddSheetToWorkbook(ExcelPackage excelPackage, SqlConnection sqlConnection)
         {
             // Add Vendor Granular Information
-            var ws2 = ExcelPackage.Workbook.Worksheets.Add("Vendor Granular Information");
-            ExcelPackage.Workbook.Worksheets.MoveAfter(ws2.Index, 1);//Move it after the Main sheet
-            //Sheet2 Title
-            ws2.Cells["A1"].Value = "Vendor Granular Information";
-            ws2.Cells["C1:F1"].Merge = true;
-            ws2.Cells["C1"].Value = "COMPANY CONFIDENTIAL";
-            ws2.Cells["C1"].Style.Font.Bold = true;
-            ws2.Cells["C1"].Style.Font.Size = 24;
+            var xlSheet = excelPackage.Workbook.Worksheets.Add("Vendor Granular Information");
+            excelPackage.Workbook.Worksheets.MoveAfter(xlSheet.Index, 1);//Move it after the Main sheet
+            //Sheet title
+            xlSheet.Cells["A1"].Value = "Vendor Granular Information";
+            xlSheet.Cells["C1:F1"].Merge = true;
+            xlSheet.Cells["C1"].Value = "COMPANY CONFIDENTIAL";
+            xlSheet.Cells["C1"].Style.Font.Bold = true;
+            xlSheet.Cells["C1"].Style.Font.Size = 24;
             //Database table as excel.
-            ws2.Cells[3, 1].LoadFromCollection<VendorGranularInfo>(GranularInfo, true);
-            //Sheet2 bold header row
-            ws2.Row(3).Style.Font.Bold = true;
+            xlSheet.Cells[3, 1].LoadFromCollection<VendorGranularInfo>(_granularInfo, true);
+            //Bold header row
+            xlSheet.Row(3).Style.Font.Bold = true;
             //Amount paid format and width
             var col = AssessmentBuilder.ColNumber(VendorGranularInfo.ColumnAmountPaid);
-            ws2.Column(col).Style.Numberformat.Format = "$#,##0.00";
-            ws2.Column(col).Width = 15;
+            xlSheet.Column(col).Style.Numberformat.Format = "$#,##0.00";
+            xlSheet.Column(col).Width = 15;
             //Average format and width
             col = AssessmentBuilder.ColNumber(VendorGranularInfo.ColumnAverage);
-            ws2.Column(col).Style.Numberformat.Format = "$#,##0.00";
-            ws2.Column(col).Width = 15;
+            xlSheet.Column(col).Style.Numberformat.Format = "$#,##0.00";
+            xlSheet.Column(col).Width = 15;
             //All columns
-            ws2.Cells[ws2.Dimension.Address].AutoFitColumns();
+            xlSheet.Cells[xlSheet.Dimension.Address].AutoFitColumns();
 
             return true;
         }
